@@ -752,7 +752,6 @@ namespace VirtualSerialForTellDevices
         /// </summary>
         private async Task SendDataToDevice()
         {
-            isDeviceOnline = false;
             int cntr = 200;
             do {
                 if (!isDeviceOnline) {
@@ -1008,6 +1007,9 @@ namespace VirtualSerialForTellDevices
                     int res = tellapi.Auth(ipTextBox.Text, Convert.ToInt32(portTextBox.Text), deviceIdTextBox.Text);
                     if (1 == res) {
                         AddLog(resMan.GetString("successAuth", cultInfo));
+                        // Reset before both loops start: the receive loop reads while it finds the
+                        // device online.
+                        isDeviceOnline = false;
                         Task.Run(async () => { await SendDataToDevice(); });
                         Task.Run(async () => { await ReadDataFromDevice(); });
                     }

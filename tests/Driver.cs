@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -11,9 +13,9 @@ using Xunit;
 namespace VirtualSerialForTellDevices.Tests
 {
     // Form1 shares the static isTransmitting, so every test that uses it runs in this collection,
-    // one at a time.
+    // one at a time, beside one Tell server stand-in.
     [CollectionDefinition("Form1")]
-    public class Form1Collection { }
+    public class Form1Collection : ICollectionFixture<TellServer> { }
 
     // Drives Form1 as a user does: built as Main builds it, on a fresh config, and shown.
     sealed class Driver : IDisposable
@@ -38,6 +40,24 @@ namespace VirtualSerialForTellDevices.Tests
         public void Type(string box, string text) => Get<TextBox>(box).Text = text;
         public void Click(string button) => Get<Button>(button).PerformClick();
 
+        // Fills in the stand-in server and the port, and creates the port.
+        public void CreatePort(int com, string deviceId = TellServer.DeviceId, int serverPort = TellServer.ClientPort)
+        {
+            Type("ipTextBox", "127.0.0.1");
+            Type("portTextBox", serverPort.ToString());
+            Type("deviceIdTextBox", deviceId);
+            Type("strPort1", "COM" + com);
+            Click("btnCreatePort");
+        }
+
+        // An application opening the port: it connects to the port's listener.
+        public TcpClient OpenPort(int com)
+        {
+            var application = new TcpClient("127.0.0.1", 20000 + com);
+            WaitFor(() => Port.IsOpened);
+            return application;
+        }
+
         public int Count(string text) => Regex.Matches(Log, Regex.Escape(text)).Count;
 
         public static string Setting(string key) =>
@@ -53,14 +73,69 @@ namespace VirtualSerialForTellDevices.Tests
             Assert.True(done());
         }
 
+        public static string Read(TcpClient client, int count)
+        {
+            var data = new byte[count];
+            client.ReceiveTimeout = 10000;
+            for (int n = 0; n < count; )
+                n += client.GetStream().Read(data, n, count - n);
+            return Encoding.ASCII.GetString(data);
+        }
+
+        public static void Pump(int milliseconds)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < milliseconds)
+                Application.DoEvents();
+        }
+
         public void Dispose()
         {
             Form1.isTransmitting = false;
             Port.Delete();
-            var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < 300)
-                Application.DoEvents();
+            Pump(300);
             Form.Dispose();
         }
+    }
+
+    // The Tell server stand-in on loopback, started from the test folder; its standard output
+    // tells what reached it.
+    public sealed class TellServer : IDisposable
+    {
+        public const int ClientPort = 12020, DevicePort = 12021;
+        public const string DeviceId = "12345678";
+        private readonly Process process;
+        private readonly StringBuilder output = new StringBuilder();
+
+        public TellServer()
+        {
+            process = Process.Start(new ProcessStartInfo("mono", $"TellServer.exe {ClientPort} {DevicePort} {DeviceId}") {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            Driver.WaitFor(() => Output.Contains("Tell server stand-in"));
+        }
+
+        public string Output { get { lock (output) return output.ToString(); } }
+        public int Count(string text) => Regex.Matches(Output, Regex.Escape(text)).Count;
+
+        public void EndSessions() => process.StandardInput.WriteLine();
+
+        public TcpClient ConnectDevice()
+        {
+            int seen = Count("device connected");
+            var device = new TcpClient("127.0.0.1", DevicePort);
+            Driver.WaitFor(() => Count("device connected") > seen);
+            return device;
+        }
+
+        public void Disconnect(TcpClient device)
+        {
+            int seen = Count("device gone");
+            device.Close();
+            Driver.WaitFor(() => Count("device gone") > seen);
+        }
+
+        public void Dispose() => process.Kill();
     }
 }
