@@ -974,9 +974,9 @@ namespace VirtualSerialForTellDevices
             };
 
             if (axVSPortAx1.IsCreated) {
-                isTransmitting = false;
                 // Deletion is refused while an application holds the port open.
                 if (!axVSPortAx1.IsOpened && axVSPortAx1.Delete()) {
+                    isTransmitting = false;
                     btnResetBus.Enabled = true;
                     btnCreatePort.Text = resMan.GetString("createPort", cultInfo);
 

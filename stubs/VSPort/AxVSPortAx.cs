@@ -109,8 +109,10 @@ namespace AxVSPortLib
         public bool IsOpened => application != null;
         public string PortOpenAppPath => application?.Client.RemoteEndPoint.ToString() ?? "";
 
-        // Mono's AxHost can't host a COM control and throws here; this control has no window.
+        // Mono's AxHost can't host a COM control and throws in these; this control has no window
+        // and no mnemonic.
         protected override void CreateHandle() { }
+        protected override bool ProcessMnemonic(char charCode) => false;
 
         public bool CreatePort(string name)
         {
