@@ -95,7 +95,7 @@ namespace AxVSPortLib
 
         public AxVSPortAx() : base("00000000-0000-0000-0000-000000000000")
         {
-            ui = SynchronizationContext.Current ?? new SynchronizationContext();
+            ui = SynchronizationContext.Current;
         }
 
         public int Baudrate { get; set; } = 9600;
@@ -209,9 +209,10 @@ namespace AxVSPortLib
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException) {
             }
-            client.Close();
             // Delete has already let go of the application when it closed the connection itself.
-            if (Interlocked.CompareExchange(ref application, null, client) == client)
+            bool left = Interlocked.CompareExchange(ref application, null, client) == client;
+            client.Close();
+            if (left)
                 Raise(() => OnOpenClose?.Invoke(this, new _IVSPortAxEvents_OnOpenCloseEvent(false)));
         }
 
