@@ -58,19 +58,36 @@ namespace VirtualSerialForTellDevices.Tests
             return application;
         }
 
-        public int Count(string text) => Regex.Matches(Log, Regex.Escape(text)).Count;
+        public int Count(string text) => Occurrences(Log, text);
+
+        public static int Occurrences(string within, string text) => Regex.Matches(within, Regex.Escape(text)).Count;
 
         public static string Setting(string key) =>
             ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).AppSettings.Settings[key]?.Value;
 
         public static void WaitFor(Func<bool> done, int seconds = 10)
         {
+            Assert.True(PumpUntil(done, seconds * 1000));
+        }
+
+        public static void Pump(int milliseconds)
+        {
+            PumpUntil(() => false, milliseconds);
+        }
+
+        private static bool PumpUntil(Func<bool> done, int milliseconds)
+        {
             var watch = Stopwatch.StartNew();
-            while (!done() && watch.Elapsed.TotalSeconds < seconds) {
+            while (!done() && watch.ElapsedMilliseconds < milliseconds) {
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
-            Assert.True(done());
+            return done();
+        }
+
+        public static void Write(TcpClient client, string text)
+        {
+            client.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
         }
 
         public static string Read(TcpClient client, int count)
@@ -80,13 +97,6 @@ namespace VirtualSerialForTellDevices.Tests
             for (int n = 0; n < count; )
                 n += client.GetStream().Read(data, n, count - n);
             return Encoding.ASCII.GetString(data);
-        }
-
-        public static void Pump(int milliseconds)
-        {
-            var watch = Stopwatch.StartNew();
-            while (watch.ElapsedMilliseconds < milliseconds)
-                Application.DoEvents();
         }
 
         public void Dispose()
@@ -117,7 +127,7 @@ namespace VirtualSerialForTellDevices.Tests
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
-        public int Count(string text) => Regex.Matches(Output, Regex.Escape(text)).Count;
+        public int Count(string text) => Driver.Occurrences(Output, text);
 
         public void EndSessions() => process.StandardInput.WriteLine();
 

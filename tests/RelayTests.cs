@@ -1,4 +1,3 @@
-using System.Text;
 using Xunit;
 
 namespace VirtualSerialForTellDevices.Tests
@@ -11,11 +10,6 @@ namespace VirtualSerialForTellDevices.Tests
         public RelayTests(TellServer server)
         {
             this.server = server;
-        }
-
-        private static void Write(System.Net.Sockets.TcpClient client, string text)
-        {
-            client.GetStream().Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
         }
 
         [Fact]
@@ -39,7 +33,7 @@ namespace VirtualSerialForTellDevices.Tests
                 driver.CreatePort(32);
                 Driver.WaitFor(() => driver.Log.Contains("Device is online"));
                 using (var application = driver.OpenPort(32)) {
-                    Write(application, "to device");
+                    Driver.Write(application, "to device");
                     Driver.WaitFor(() => driver.Text("textRecv") == "9");
                     Assert.Equal("to device", Driver.Read(device, 9));
                 }
@@ -54,7 +48,7 @@ namespace VirtualSerialForTellDevices.Tests
                 driver.CreatePort(33);
                 Driver.WaitFor(() => driver.Log.Contains("Device is online"));
                 using (var application = driver.OpenPort(33)) {
-                    Write(device, "to port");
+                    Driver.Write(device, "to port");
                     Driver.WaitFor(() => driver.Text("textSent") == "7");
                     Assert.Equal("to port", Driver.Read(application, 7));
                 }
@@ -105,7 +99,7 @@ namespace VirtualSerialForTellDevices.Tests
                 driver.CreatePort(36);
                 Driver.WaitFor(() => driver.Log.Contains("Device is online"));
                 using (var application = driver.OpenPort(36)) {
-                    Write(application, "x");
+                    Driver.Write(application, "x");
                     Driver.WaitFor(() => driver.Text("textRecv") == "1");
                 }
                 Driver.WaitFor(() => !driver.Port.IsOpened);

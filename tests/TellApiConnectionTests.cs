@@ -33,7 +33,7 @@ namespace VirtualSerialForTellDevices.Tests
             Assert.Equal(1, api.Auth("127.0.0.1", TellServer.ClientPort, TellServer.DeviceId));
             Assert.True(api.OpenChannel());
 
-            device.GetStream().Write(Encoding.ASCII.GetBytes("abc"), 0, 3);
+            Driver.Write(device, "abc");
             Assert.Equal("abc", Encoding.ASCII.GetString(api.readSerialData()));
 
             // A reply is neither data nor nothing read.
