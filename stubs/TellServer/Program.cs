@@ -51,10 +51,11 @@ class Session
             else if (b != 0x1B)
                 frame.Add((byte)b);
             else if (frame.Count >= 2) {
+                byte[] bytes = frame.ToArray();
                 var crc = new Crc8();
-                crc.update(frame.ToArray(), 0, frame.Count - 2);
-                if (crc.getValStr() == Encoding.ASCII.GetString(frame.ToArray(), frame.Count - 2, 2))
-                    return Encoding.ASCII.GetString(frame.ToArray(), 0, frame.Count - 2);
+                crc.update(bytes, 0, bytes.Length - 2);
+                if (crc.getValStr() == Encoding.ASCII.GetString(bytes, bytes.Length - 2, 2))
+                    return Encoding.ASCII.GetString(bytes, 0, bytes.Length - 2);
             }
         }
         return null;
