@@ -934,17 +934,18 @@ namespace VirtualSerialForTellDevices
                 groupBoxDevice.Text = resMan.GetString("deviceSettings", cultInfo);
                 deviceIdLabel.Text = resMan.GetString("deviceId", cultInfo);
                 label30.Text = resMan.GetString("virtualSerialPort", cultInfo);
-                btnCreatePort.Text = resMan.GetString("createPort", cultInfo);
+                btnCreatePort.Text = resMan.GetString(axVSPortAx1.IsCreated ? "deletePort" : "createPort", cultInfo);
                 btnResetBus.Text = resMan.GetString("resetBus", cultInfo);
                 groupBoxSerial.Text = resMan.GetString("serialPortSetting", cultInfo);
                 BuildPortSettings();
                 label16.Text = resMan.GetString("received", cultInfo);
                 label10.Text = resMan.GetString("sent", cultInfo);
                 btnSettings.Text = resMan.GetString("setSettings", cultInfo);
-                btnRi.Text = resMan.GetString("setRingOn", cultInfo);
-                btnDcd.Text = resMan.GetString("setDcdOff", cultInfo);
-                btnDsr.Text = resMan.GetString("setDsrOff", cultInfo);
-                btnCts.Text = resMan.GetString("setCtsOff", cultInfo);
+                // Like EnableControl, each line button offers the opposite of the line's state.
+                btnRi.Text = resMan.GetString("set", cultInfo) + "RING " + (Ri ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
+                btnDcd.Text = resMan.GetString("set", cultInfo) + "DCD " + (Dcd ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
+                btnDsr.Text = resMan.GetString("set", cultInfo) + "DSR " + (Dsr ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
+                btnCts.Text = resMan.GetString("set", cultInfo) + "CTS " + (Cts ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
                 logLabel.Text = resMan.GetString("logData", cultInfo);
                 this.Text = resMan.GetString("formText", cultInfo);
 
@@ -964,7 +965,7 @@ namespace VirtualSerialForTellDevices
             string ip = ipTextBox.Text;
             string port = portTextBox.Text;
             string devid = deviceIdTextBox.Text;
-            if (ip.Equals(String.Empty) || port.Equals(String.Empty) || devid.Equals(String.Empty)) {
+            if (ip.Equals(String.Empty) || !int.TryParse(port, out int portNumber) || devid.Equals(String.Empty)) {
                 AddLog(resMan.GetString("ipPortDevid", cultInfo));
                 return;
             }
@@ -1002,9 +1003,7 @@ namespace VirtualSerialForTellDevices
                     // Set before starting the loops, since each loop exits when it finds the flag
                     // false.
                     isTransmitting = true;
-                    // A non-numeric port text throws here after the port is already created and
-                    // isTransmitting is set.
-                    int res = tellapi.Auth(ipTextBox.Text, Convert.ToInt32(portTextBox.Text), deviceIdTextBox.Text);
+                    int res = tellapi.Auth(ipTextBox.Text, portNumber, deviceIdTextBox.Text);
                     if (1 == res) {
                         AddLog(resMan.GetString("successAuth", cultInfo));
                         // Reset before both loops start: the receive loop reads while it finds the
@@ -1217,7 +1216,10 @@ namespace VirtualSerialForTellDevices
             int lastPos;
             string sub;
 
-            if (tbSettings.Text.Length == 0) {
+            // Fewer than four fields, an empty one or a baud rate or data size that is no number
+            // is refused before it is saved.
+            string[] fields = tbSettings.Text.Split(',');
+            if (fields.Length < 4 || Array.IndexOf(fields, String.Empty) >= 0 || !int.TryParse(fields[0], out _) || !int.TryParse(fields[2], out _)) {
                 return;
             }
 
@@ -1228,7 +1230,6 @@ namespace VirtualSerialForTellDevices
 
             // Baudrate settings
             pos = tbSettings.Text.IndexOf(",", 0);
-            // Input with fewer than four fields makes IndexOf return -1 and Substring throw.
             sub = tbSettings.Text.Substring(0, pos);             // Set Baudrate
             axVSPortAx1.Baudrate = Convert.ToInt32(sub);
 

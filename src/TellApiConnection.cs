@@ -29,13 +29,16 @@ namespace VirtualSerialForTellDevices
             int n = 0;
             try
             {
-                while(n < buffer.Length && count < timeout)
+                while(count < timeout)
                 {
                     if (Form1.isTransmitting == false)
                         return "";
 
                     if (stream.DataAvailable)
                     {
+                        // A frame longer than the buffer grows it, so that none of it is lost.
+                        if (n == buffer.Length)
+                            Array.Resize(ref buffer, buffer.Length * 2);
                         int len = stream.Read(buffer, n, 1);
                         if (len > 0)
                             n++;
@@ -199,11 +202,14 @@ namespace VirtualSerialForTellDevices
             {
                 CloseChannel();
                 writeMsg("SRDisconnect");
-                tcpConnection.Close();
-                stream.Close();
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                tcpConnection.Close();
+                stream.Close();
             }
         }
     }

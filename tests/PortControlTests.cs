@@ -39,6 +39,10 @@ namespace VirtualSerialForTellDevices.Tests
 
                 SetSettings(driver, "9600,N,8,1,P");
                 Assert.Equal((26, 128), (port.ControlHandShake, port.FlowReplace));
+
+                SetSettings(driver, "4800,O,8");
+                Assert.Equal(9600, port.Baudrate);
+                Assert.Equal("9600,N,8,1,P", Driver.Setting("serialSettings"));
             }
         }
 

@@ -79,6 +79,12 @@ namespace VirtualSerialForTellDevices.Tests
                 Assert.Contains("Server IP chosen in a list", driver.Log);
                 Assert.False(driver.Port.IsCreated);
 
+                driver.Type("deviceIdTextBox", TellServer.DeviceId);
+                driver.Type("portTextBox", "2O2O");
+                driver.Click("btnCreatePort");
+                Assert.Equal(2, driver.Count("Server IP chosen in a list"));
+                Assert.False(driver.Port.IsCreated);
+
                 driver.CreatePort(35, deviceId: "unknown");
                 Assert.Contains("Authentication failed: 0", driver.Log);
                 Assert.Contains("Delete Port: COM35", driver.Log);

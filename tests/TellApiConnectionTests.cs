@@ -35,6 +35,9 @@ namespace VirtualSerialForTellDevices.Tests
 
             Driver.Write(device, "abc");
             Assert.Equal("abc", Encoding.ASCII.GetString(api.readSerialData()));
+            // Its frame is longer than the first 1024 byte buffer.
+            Driver.Write(device, new string('x', 1000));
+            Assert.Equal(1000, api.readSerialData().Length);
 
             // A reply is neither data nor nothing read.
             api.writeMsg("SRPING=90");

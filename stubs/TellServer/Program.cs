@@ -45,18 +45,23 @@ class Session
     {
         var frame = new List<byte>();
         int b;
-        while ((b = Stream.ReadByte()) != -1) {
-            if (b == 0x1A)
-                frame.Clear();
-            else if (b != 0x1B)
-                frame.Add((byte)b);
-            else if (frame.Count >= 2) {
-                byte[] bytes = frame.ToArray();
-                var crc = new Crc8();
-                crc.update(bytes, 0, bytes.Length - 2);
-                if (crc.getValStr() == Encoding.ASCII.GetString(bytes, bytes.Length - 2, 2))
-                    return Encoding.ASCII.GetString(bytes, 0, bytes.Length - 2);
+        try {
+            while ((b = Stream.ReadByte()) != -1) {
+                if (b == 0x1A)
+                    frame.Clear();
+                else if (b != 0x1B)
+                    frame.Add((byte)b);
+                else if (frame.Count >= 2) {
+                    byte[] bytes = frame.ToArray();
+                    var crc = new Crc8();
+                    crc.update(bytes, 0, bytes.Length - 2);
+                    if (crc.getValStr() == Encoding.ASCII.GetString(bytes, bytes.Length - 2, 2))
+                        return Encoding.ASCII.GetString(bytes, 0, bytes.Length - 2);
+                }
             }
+        }
+        // A client that resets the connection has gone too.
+        catch (IOException) {
         }
         return null;
     }
@@ -173,8 +178,7 @@ class Program
         var stream = client.GetStream();
         device = stream;
         Console.WriteLine("device connected");
-        // At most 512 bytes a message, so that a frame fits the client's 1024 byte buffer.
-        var buffer = new byte[512];
+        var buffer = new byte[4096];
         int n;
         try {
             while ((n = stream.Read(buffer, 0, buffer.Length)) > 0) {
