@@ -929,7 +929,7 @@ namespace VirtualSerialForTellDevices
                 AddUpdateAppSettings("language", selectedLanguage);
 
                 cultInfo = CultureInfo.CreateSpecificCulture(languageToCulture(selectedLanguage));
-                // Dalmevon labels are wider, so the device ID box is moved right and narrowed.
+                // Hungarian labels are wider, so the device ID box is moved right and narrowed.
                 bool needBigTextbox = selectedLanguage.Equals("hu");
                 groupBoxDevice.Text = resMan.GetString("deviceSettings", cultInfo);
                 deviceIdLabel.Text = resMan.GetString("deviceId", cultInfo);
