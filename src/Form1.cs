@@ -8,7 +8,6 @@ namespace VirtualSerialForTellDevices
     using System.Drawing;
     using System.Globalization;
     using System.Resources;
-    using System.Threading;
     using System.Threading.Tasks;
     using System.Windows.Forms;
     using AxVSPortLib;
@@ -66,44 +65,13 @@ namespace VirtualSerialForTellDevices
         /// </summary>
         static public bool isTransmitting { get; set; }
 
-        private System.ComponentModel.PropertyChangedEventHandler _propertyChanged;
-
-        public event PropertyChangedEventHandler PropertyChanged
-        {
-            add
-            {
-                // Lock-free add: retry the combine until no other thread has swapped the delegate
-                // in between, so concurrent subscribers are never lost.
-                var _propertyChangedSafe = _propertyChanged;
-                PropertyChangedEventHandler handler;
-                do
-                {
-                    handler = _propertyChangedSafe;
-                    var newHandler = (PropertyChangedEventHandler)Delegate.Combine(handler, value);
-                    _propertyChangedSafe = Interlocked.CompareExchange(ref _propertyChanged, newHandler, handler);
-                }
-                while (_propertyChangedSafe != handler);
-            }
-            remove
-            {
-                // Same compare-and-swap retry as in add, using Delegate.Remove.
-                var _propertyChangedSafe = _propertyChanged;
-                PropertyChangedEventHandler handler;
-                do
-                {
-                    handler = _propertyChangedSafe;
-                    var newHandler = (PropertyChangedEventHandler)Delegate.Remove(handler, value);
-                    _propertyChangedSafe = Interlocked.CompareExchange(ref _propertyChanged, newHandler, handler);
-                }
-                while (_propertyChangedSafe != handler);
-            }
-        }
+        public event PropertyChangedEventHandler PropertyChanged;
 
         protected void OnPropertyChanged(string name)
         {
             // Copy to a local first so a concurrent unsubscribe cannot null the field between the
             // check and the call.
-            var handler = _propertyChanged;
+            var handler = PropertyChanged;
             if (handler != null) {
                 handler(this, new PropertyChangedEventArgs(name));
             }
@@ -113,12 +81,7 @@ namespace VirtualSerialForTellDevices
         /// Bytes read from the virtual port wait here until the send loop hands them to the device;
         /// filled on the UI thread and drained on a pool thread.
         /// </summary>
-        private ConcurrentQueue<byte> SerialQueue
-        {
-            get => _serialQueue;
-            set => _serialQueue = value;
-        }
-        private ConcurrentQueue<byte> _serialQueue;
+        private ConcurrentQueue<byte> SerialQueue { get; set; }
 
         private System.ComponentModel.Container components = null;
 
