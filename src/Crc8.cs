@@ -42,7 +42,7 @@ namespace VirtualSerialForTellDevices
 
         public long getValue()
         {
-            return (long)(crc & 0xFF);
+            return crc & 0xFF;
         }
 
         public string getValStr()

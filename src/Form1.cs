@@ -208,8 +208,7 @@ namespace VirtualSerialForTellDevices
                 var appSettings = ConfigurationManager.AppSettings;
                 // A missing key returns the sentinel "Not Found", which callers test to write a
                 // default; a broken config returns an empty string, which callers use unchanged.
-                string result = appSettings[key] ?? "Not Found";
-                return result;
+                return appSettings[key] ?? "Not Found";
             }
             catch (ConfigurationErrorsException) {
                 return "";
@@ -721,7 +720,7 @@ namespace VirtualSerialForTellDevices
                     // Bytes arriving while offline are discarded so stale data is not sent after
                     // reconnecting.
                     while (!SerialQueue.IsEmpty) {         
-                        SerialQueue.TryDequeue(out byte serialData);
+                        SerialQueue.TryDequeue(out _);
                     };
                     if (++cntr >= 200) {
                         isDeviceOnline = tellapi.OpenChannel();
@@ -730,7 +729,7 @@ namespace VirtualSerialForTellDevices
                     }
                 }
                 if (isDeviceOnline && !SerialQueue.IsEmpty) {
-                    int res = tellapi.writeSerialData(SerialQueue);
+                    tellapi.writeSerialData(SerialQueue);
                 }
                 await Task.Delay(100);
             } while (Form1.isTransmitting);
@@ -934,7 +933,7 @@ namespace VirtualSerialForTellDevices
             }
 
             while (!SerialQueue.IsEmpty) {         
-                SerialQueue.TryDequeue(out byte serialData);
+                SerialQueue.TryDequeue(out _);
             };
 
             if (axVSPortAx1.IsCreated) {
