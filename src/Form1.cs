@@ -1149,8 +1149,8 @@ namespace VirtualSerialForTellDevices
 
                 //Build stop bits
                 str += ",";
-                // Only value zero shows as one stop bit; any other value shows as 2.
-                str += axVSPortAx1.StopBits == 0 ? "1" : "2";
+                // Only ONESTOPBIT shows as one stop bit; any other value shows as 2.
+                str += axVSPortAx1.StopBits == EVSPortStopBits.ONESTOPBIT ? "1" : "2";
 
                 //Build flow control
                 long controlHandShake = axVSPortAx1.ControlHandShake;
