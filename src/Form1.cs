@@ -45,15 +45,15 @@ namespace VirtualSerialForTellDevices
         private Button btnCts;
         private Button btnDcd;
         private Button btnRi;
-        private Label label30;
+        private Label virtualSerialPortLabel;
         private TextBox strPort1;
         private OpenFileDialog openFileDialog1;
         private TextBox tbSettings;
         private Button btnSettings;
         private Label textRecv;
-        private Label label16;
+        private Label receivedLabel;
         private Label textSent;
-        private Label label10;
+        private Label sentLabel;
         private Label lbSettings;
         private Label logLabel;
         private AxVSPortAx axVSPortAx1;
@@ -293,7 +293,7 @@ namespace VirtualSerialForTellDevices
             this.portTextBox = new TextBox();
             this.deviceIdLabel = new Label();
             this.deviceIdTextBox = new TextBox();
-            this.label30 = new Label();
+            this.virtualSerialPortLabel = new Label();
             this.btnCreatePort = new Button();
             this.strPort1 = new TextBox();
             this.btnResetBus = new Button();
@@ -301,9 +301,9 @@ namespace VirtualSerialForTellDevices
             this.groupBoxDevice = new GroupBox();
             this.lbSettings = new Label();
             this.textRecv = new Label();
-            this.label16 = new Label();
+            this.receivedLabel = new Label();
             this.textSent = new Label();
-            this.label10 = new Label();
+            this.sentLabel = new Label();
             this.btnSettings = new Button();
             this.tbSettings = new TextBox();
             this.btnRi = new Button();
@@ -353,7 +353,7 @@ namespace VirtualSerialForTellDevices
             this.Controls.Add(this.groupBoxDevice);
             this.Controls.Add(this.btnResetBus);
             this.Controls.Add(this.btnCreatePort);
-            this.Controls.Add(this.label30);
+            this.Controls.Add(this.virtualSerialPortLabel);
 
             // 
             // groupBoxDevice 
@@ -437,14 +437,14 @@ namespace VirtualSerialForTellDevices
 
             /// Left part of comm ports
             //
-            // label30
+            // virtualSerialPortLabel
             // 
-            this.label30.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
-            this.label30.Location = new Point(6, bp);
-            this.label30.Name = "label30";
-            this.label30.Size = new Size(114, 16);
-            this.label30.TabIndex = 2;
-            this.label30.Text = resMan.GetString("virtualSerialPort", cultInfo);
+            this.virtualSerialPortLabel.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
+            this.virtualSerialPortLabel.Location = new Point(6, bp);
+            this.virtualSerialPortLabel.Name = "virtualSerialPortLabel";
+            this.virtualSerialPortLabel.Size = new Size(114, 16);
+            this.virtualSerialPortLabel.TabIndex = 2;
+            this.virtualSerialPortLabel.Text = resMan.GetString("virtualSerialPort", cultInfo);
 
             //
             // strPort1
@@ -484,9 +484,9 @@ namespace VirtualSerialForTellDevices
             // 
             this.groupBoxSerial.Controls.Add(this.lbSettings);
             this.groupBoxSerial.Controls.Add(this.textRecv);
-            this.groupBoxSerial.Controls.Add(this.label16);
+            this.groupBoxSerial.Controls.Add(this.receivedLabel);
             this.groupBoxSerial.Controls.Add(this.textSent);
-            this.groupBoxSerial.Controls.Add(this.label10);
+            this.groupBoxSerial.Controls.Add(this.sentLabel);
             this.groupBoxSerial.Controls.Add(this.btnSettings);
             this.groupBoxSerial.Controls.Add(this.tbSettings);
             this.groupBoxSerial.Controls.Add(this.btnRi);
@@ -514,17 +514,17 @@ namespace VirtualSerialForTellDevices
             this.lbSettings.Text = resMan.GetString("actualPortSettings", cultInfo) + resMan.GetString("closed", cultInfo);
 
             // 
-            // label10
+            // sentLabel
             // 
-            this.label10.Enabled = false;
-            this.label10.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
-            this.label10.ImageAlign = ContentAlignment.MiddleRight;
-            this.label10.Location = new Point(248, 20);
-            this.label10.Name = "label10";
-            this.label10.Size = new Size(58, 17);
-            this.label10.TabIndex = 31;
-            this.label10.Text = resMan.GetString("sent", cultInfo);
-            this.label10.TextAlign = ContentAlignment.MiddleRight;
+            this.sentLabel.Enabled = false;
+            this.sentLabel.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
+            this.sentLabel.ImageAlign = ContentAlignment.MiddleRight;
+            this.sentLabel.Location = new Point(248, 20);
+            this.sentLabel.Name = "sentLabel";
+            this.sentLabel.Size = new Size(58, 17);
+            this.sentLabel.TabIndex = 31;
+            this.sentLabel.Text = resMan.GetString("sent", cultInfo);
+            this.sentLabel.TextAlign = ContentAlignment.MiddleRight;
 
             // 
             // textSent
@@ -540,17 +540,17 @@ namespace VirtualSerialForTellDevices
             this.textSent.TextAlign = ContentAlignment.MiddleLeft;
 
             // 
-            // label16
+            // receivedLabel
             // 
-            this.label16.Enabled = false;
-            this.label16.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
-            this.label16.ImageAlign = ContentAlignment.MiddleRight;
-            this.label16.Location = new Point(350, 20);
-            this.label16.Name = "label16";
-            this.label16.Size = new Size(84, 18);
-            this.label16.TabIndex = 33;
-            this.label16.Text = resMan.GetString("received", cultInfo);
-            this.label16.TextAlign = ContentAlignment.MiddleRight;
+            this.receivedLabel.Enabled = false;
+            this.receivedLabel.Font = new Font("Microsoft Sans Serif", 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(204)));
+            this.receivedLabel.ImageAlign = ContentAlignment.MiddleRight;
+            this.receivedLabel.Location = new Point(350, 20);
+            this.receivedLabel.Name = "receivedLabel";
+            this.receivedLabel.Size = new Size(84, 18);
+            this.receivedLabel.TabIndex = 33;
+            this.receivedLabel.Text = resMan.GetString("received", cultInfo);
+            this.receivedLabel.TextAlign = ContentAlignment.MiddleRight;
 
             // 
             // textRecv
@@ -825,9 +825,9 @@ namespace VirtualSerialForTellDevices
             btnRi.Enabled = !Enable;
 
             lbSettings.Enabled = !Enable;
-            label10.Enabled = !Enable;
+            sentLabel.Enabled = !Enable;
             textSent.Enabled = !Enable;
-            label16.Enabled = !Enable;
+            receivedLabel.Enabled = !Enable;
             textRecv.Enabled = !Enable;
 
             tbSettings.Enabled = !Enable;
@@ -895,13 +895,13 @@ namespace VirtualSerialForTellDevices
                 bool needBigTextbox = selectedLanguage.Equals("hu");
                 groupBoxDevice.Text = resMan.GetString("deviceSettings", cultInfo);
                 deviceIdLabel.Text = resMan.GetString("deviceId", cultInfo);
-                label30.Text = resMan.GetString("virtualSerialPort", cultInfo);
+                virtualSerialPortLabel.Text = resMan.GetString("virtualSerialPort", cultInfo);
                 btnCreatePort.Text = resMan.GetString(axVSPortAx1.IsCreated ? "deletePort" : "createPort", cultInfo);
                 btnResetBus.Text = resMan.GetString("resetBus", cultInfo);
                 groupBoxSerial.Text = resMan.GetString("serialPortSetting", cultInfo);
                 BuildPortSettings();
-                label16.Text = resMan.GetString("received", cultInfo);
-                label10.Text = resMan.GetString("sent", cultInfo);
+                receivedLabel.Text = resMan.GetString("received", cultInfo);
+                sentLabel.Text = resMan.GetString("sent", cultInfo);
                 btnSettings.Text = resMan.GetString("setSettings", cultInfo);
                 // Like EnableControl, each line button offers the opposite of the line's state.
                 btnRi.Text = resMan.GetString("set", cultInfo) + "RING " + (Ri ? resMan.GetString("off", cultInfo) : resMan.GetString("on", cultInfo));
